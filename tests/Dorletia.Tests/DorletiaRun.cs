@@ -48,10 +48,11 @@ namespace Dorletia.Tests
             foreach (string arg in args.Concat(more))
                 info.ArgumentList.Add(arg);
             info.Environment["EXCHANGE_STORE"] = Store;
-            info.RedirectStandardOutput = true;
             using Process process = Process.Start(info);
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
+            bool ended = process.WaitForExit(120000);
+            if (!ended)
+                process.Kill(true);
+            Assert.True(ended, "Dorletia did not end");
             Assert.Equal(0, process.ExitCode);
         }
 

@@ -92,21 +92,21 @@ namespace Dorletia
                 bool virtual_item_exists = false;
                 if (curr_item_type == typeof(EmailMessage))
                 {
-                    if (System.IO.File.Exists(curr_path + "\\" + item_unique_id + ".eml"))
+                    if (System.IO.File.Exists(curr_path + Path.DirectorySeparatorChar + item_unique_id + ".eml"))
                     {
                         virtual_item_exists = true;
                     }
                 }
                 else if (curr_item_type == typeof(Contact))
                 {
-                    if (System.IO.File.Exists(curr_path + "\\" + item_unique_id + ".vcf"))
+                    if (System.IO.File.Exists(curr_path + Path.DirectorySeparatorChar + item_unique_id + ".vcf"))
                     {
                         virtual_item_exists = true;
                     }
                 }
                 else if (curr_item_type == typeof(Appointment))
                 {
-                    if (System.IO.File.Exists(curr_path + "\\" + item_unique_id + ".ics"))
+                    if (System.IO.File.Exists(curr_path + Path.DirectorySeparatorChar + item_unique_id + ".ics"))
                     {
                         virtual_item_exists = true;
                     }
@@ -120,7 +120,7 @@ namespace Dorletia
                     varglobal.total_items++;
                     String msg_unique_id_string = curr_email.Id.UniqueId;
                     String msg_unique_id = Utility.HashMD5(msg_unique_id_string); // nome del file
-                    String file_path = curr_path + "\\" + msg_unique_id + ".eml"; // percorso del file
+                    String file_path = curr_path + Path.DirectorySeparatorChar + msg_unique_id + ".eml"; // percorso del file
                     curr_f_ini.IniWriteValue("ITEMS", msg_unique_id, msg_unique_id_string);// scrivo l'id unico del file in memoria (servirà per un eventuale ripristino)
                     String msg_Subject = "";
                     curr_email.TryGetProperty<String>(ItemSchema.Subject, out msg_Subject); //attenzione sotto windows gli oggetti sono di tipo System.String
@@ -168,7 +168,7 @@ namespace Dorletia
                     Appointment curr_appointment = (Appointment)item;
                     varglobal.total_items++;
                     String msg_unique_id = Utility.HashMD5(curr_appointment.Id.UniqueId);
-                    String ical_path = curr_path + "\\" + msg_unique_id + ".ics";
+                    String ical_path = curr_path + Path.DirectorySeparatorChar + msg_unique_id + ".ics";
 
                     curr_f_ini.IniWriteValue("ITEMS", msg_unique_id, ((Appointment)item).Id.UniqueId);// scrivo l'id unico del file in memoria (servirà per un eventuale ripristino)
 
@@ -224,7 +224,7 @@ namespace Dorletia
                     String msg_unique_id = Utility.HashMD5(curr_contact.Id.UniqueId);
                     curr_f_ini.IniWriteValue("ITEMS", msg_unique_id, ((Contact)item).Id.UniqueId);// scrivo l'id unico del file in memoria (servirà per un eventuale ripristino)
 
-                    String vcard_path = curr_path + "\\" + msg_unique_id + ".vcf";
+                    String vcard_path = curr_path + Path.DirectorySeparatorChar + msg_unique_id + ".vcf";
 
                     String msg_Subject = "";
                     curr_contact.TryGetProperty<String>(ItemSchema.Subject, out msg_Subject);

@@ -504,7 +504,7 @@ namespace Dorletia
                     varglobal.total_email_items = 0;
                     varglobal.ini.IniWriteValue("PROCESSED_EMAIL_ITEMS", currMailbox, varglobal.total_email_items.ToString("d"));
 
-                    string path = destpath + "\\" + currMailbox;
+                    string path = destpath + Path.DirectorySeparatorChar + currMailbox;
 
 
                     FolderFilesBKP(varglobal.service, varglobal.service2, varglobal.service3, baseFolder, path, currMailbox, true);
@@ -576,7 +576,7 @@ namespace Dorletia
                 varglobal.ini.IniWriteValue("PROGRESS", "current_folder", curr_f_name);
                 varglobal.ini.IniWriteValue("PROGRESS", "total_items", f_totalcount.ToString("d"));
 
-                string folder_path = path + "\\" + Utility.RemoveSpecialCharacters(f.DisplayName);
+                string folder_path = path + Path.DirectorySeparatorChar + Utility.RemoveSpecialCharacters(f.DisplayName);
 
                 Utility.log("Items will be saved inside " + folder_path);
                 if (f.WellKnownFolderName != null)
@@ -594,7 +594,7 @@ namespace Dorletia
 
                         Directory.CreateDirectory(folder_path);
 
-                        IniFile curr_f_ini = new IniFile(folder_path + "\\" + curr_f_name + ".ini");
+                        IniFile curr_f_ini = new IniFile(folder_path + Path.DirectorySeparatorChar + curr_f_name + ".ini");
 
            
                         curr_f_ini.IniWriteValue("FOLDER", "Name", curr_f_name);
@@ -607,11 +607,11 @@ namespace Dorletia
                 {
                     //folder empty but with subfolders. call FolderFilesBKP inside subfolders
 
-                    string inner_path = path + "\\" + Utility.RemoveSpecialCharacters(f.DisplayName);
+                    string inner_path = path + Path.DirectorySeparatorChar + Utility.RemoveSpecialCharacters(f.DisplayName);
 
                     Directory.CreateDirectory(inner_path);
 
-                    IniFile curr_f_ini = new IniFile(inner_path + "\\" + curr_f_name + ".ini");
+                    IniFile curr_f_ini = new IniFile(inner_path + Path.DirectorySeparatorChar + curr_f_name + ".ini");
                     curr_f_ini.IniWriteValue("FOLDER", "Name", curr_f_name);
                     curr_f_ini.IniWriteValue("FOLDER", "Id", f.Id.UniqueId);
                     curr_f_ini.IniWriteValue("FOLDER", "ItemCount", f_totalcount.ToString("d"));
@@ -624,13 +624,13 @@ namespace Dorletia
                 {
                     varglobal.processed_items = 0;
                     varglobal.ini.IniWriteValue("PROGRESS", "processed_items", varglobal.processed_items.ToString("d"));
-                    string curr_path = path + "\\" + curr_f_name;
+                    string curr_path = path + Path.DirectorySeparatorChar + curr_f_name;
 
                     Directory.CreateDirectory(curr_path);
 
 
 
-                    IniFile curr_f_ini = new IniFile(curr_path + "\\" + curr_f_name + ".ini");
+                    IniFile curr_f_ini = new IniFile(curr_path + Path.DirectorySeparatorChar + curr_f_name + ".ini");
                     curr_f_ini.IniWriteValue("FOLDER", "Name", curr_f_name);
                     curr_f_ini.IniWriteValue("FOLDER", "Id", f.Id.UniqueId);
                     curr_f_ini.IniWriteValue("FOLDER", "ItemCount", f_totalcount.ToString("d"));
@@ -642,7 +642,7 @@ namespace Dorletia
 
                     int res = 100;
 
-                    int.TryParse(varglobal.buffersize, out res);
+                    if (!int.TryParse(varglobal.buffersize, out res)) res = 100;
 
                     ItemView iv = new ItemView(res * varglobal.numthreads);
                     iv.Offset = 0;
@@ -1174,7 +1174,7 @@ namespace Dorletia
 
 
 
-                FolderFilesIMPORT(varglobal.service, curr_root_restore_Id, sourceMailbox_path.TrimEnd(new char[] { '\\' }) + "\\" + mailbox, mailbox, overwrite);
+                FolderFilesIMPORT(varglobal.service, curr_root_restore_Id, sourceMailbox_path.TrimEnd(new char[] { Path.DirectorySeparatorChar }) + Path.DirectorySeparatorChar + mailbox, mailbox, overwrite);
 
                 Utility.log("Restore of the mailbox " + mailbox + "completed with success");
 
@@ -1249,7 +1249,7 @@ namespace Dorletia
                     varglobal.ini.IniWriteValue("PROGRESS", "processed_items", varglobal.processed_items.ToString("d"));
 
                     varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    IniFile curr_f_ini = new IniFile(path + "\\" + folder_name + ".ini");
+                    IniFile curr_f_ini = new IniFile(dir + Path.DirectorySeparatorChar + folder_name + ".ini");
 
                     //Threads are distribuited among files in the list
 
