@@ -60,7 +60,7 @@ namespace Dorletia
                                 var reader = new VCardReader.VCardReader();
                                 var card = new VCard();
                                 reader.ReadInto(card, srr);
-                                var contactToSave = new Contact(service);
+                                var contactToSave = overwrite ? Contact.Bind(service, new ItemId(value)) : new Contact(service);
                                 contactToSave.Body = card.Notes.FirstOrDefault() != null ? card.Notes.FirstOrDefault().Text : null;
                                 string nickname = null;
                                 if (card.Nicknames.Count > 0)
@@ -97,8 +97,6 @@ namespace Dorletia
 
                                 if (overwrite)
                                 {
-                                    var updatedId = new ItemId(value);
-                                    Contact.Bind(service, updatedId);
                                     contactToSave.Update(ConflictResolutionMode.AlwaysOverwrite);
                                 }
                                 else
