@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using Microsoft.Exchange.WebServices.Data;
 
 namespace Exchange
 {
@@ -52,15 +53,6 @@ namespace Exchange
         public string Edition { get; set; }
     }
 
-    public class ServerVersion
-    {
-        public int MajorVersion { get; set; }
-        public int MinorVersion { get; set; }
-        public int MajorBuildNumber { get; set; }
-        public int MinorBuildNumber { get; set; }
-        public string VersionString { get; set; }
-    }
-
     public class Organization
     {
         public List<StoreUser> Users { get; set; }
@@ -69,7 +61,7 @@ namespace Exchange
         public List<RoleAssignment> ManagementRoleAssignments { get; set; }
         public List<MailboxDatabase> MailboxDatabases { get; set; }
         public List<ExchangeServerSettings> ExchangeServers { get; set; }
-        public ServerVersion ServerVersion { get; set; }
+        public ExchangeServerInfo ServerVersion { get; set; }
 
         private static readonly object fileLock = new object();
         private static readonly JsonSerializerOptions options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, WriteIndented = true };

@@ -258,8 +258,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             get
             {
-                ServerVersion v = Organization.Load().ServerVersion;
-                return new ExchangeServerInfo { MajorVersion = v.MajorVersion, MinorVersion = v.MinorVersion, MajorBuildNumber = v.MajorBuildNumber, MinorBuildNumber = v.MinorBuildNumber, VersionString = v.VersionString };
+                return Organization.Load().ServerVersion;
             }
         }
 

@@ -82,8 +82,9 @@ namespace Dorletia.Tests
         public void RestoreIntoAnExistingFolderFails()
         {
             DorletiaRun run = BackedUp(out string backup);
-            string[] args = { "-accounts", "bruno@contoso.com", "-folder", Path.Combine(backup, "bruno@contoso.com"), "-restorefolder", "Restored" };
+            string[] args = { "-accounts", "bruno@contoso.com", "-folder", Path.Combine(backup, "bruno@contoso.com"), "-restorefolder", "Restored mail" };
             Assert.Equal("O", run.Run("SINGLERESTORE", args).IniReadValue("STATUS", "Result"));
+            Assert.True(Directory.Exists(Path.Combine(run.Mailbox("bruno@contoso.com"), "Restored mail", "Inbox")));
             IniFile status = run.Run("SINGLERESTORE", args);
             Assert.Equal("E", status.IniReadValue("STATUS", "Result"));
             Assert.Contains("already exists", status.IniReadValue("STATUS", "Error"));
