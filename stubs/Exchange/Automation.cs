@@ -119,7 +119,6 @@ namespace System.Management.Automation.Runspaces
     public class Runspace : IDisposable
     {
         internal WSManConnectionInfo connectionInfo;
-        internal bool opened;
 
         public void Open()
         {
@@ -131,12 +130,11 @@ namespace System.Management.Automation.Runspaces
                     throw new Exception("Connecting to remote server " + connectionInfo.uri.Host + " failed with the following error message : Access is denied.");
                 }
             }
-            opened = true;
         }
 
-        public void Close() => opened = false;
-        public void Dispose() => opened = false;
-        public Pipeline CreatePipeline() => new Pipeline(this);
+        public void Close() { }
+        public void Dispose() { }
+        public Pipeline CreatePipeline() => new Pipeline();
     }
 
     public class PipelineReader<T>
@@ -161,22 +159,11 @@ namespace System.Management.Automation.Runspaces
 
     public class Pipeline
     {
-        private readonly Runspace runspace;
-
         public List<Command> Commands { get; } = new List<Command>();
         public PipelineReader<object> Error { get; } = new PipelineReader<object>();
 
-        internal Pipeline(Runspace runspace)
-        {
-            this.runspace = runspace;
-        }
-
         public Collection<PSObject> Invoke()
         {
-            if (!runspace.opened)
-            {
-                throw new InvalidOperationException("Cannot perform operation because the runspace is not in the 'Opened' state.");
-            }
             Organization organization = Organization.Load();
             var found = new List<object>();
             bool changed = false;
