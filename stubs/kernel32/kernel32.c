@@ -7,7 +7,9 @@
 #include <stdlib.h>
 #include <string.h>
 
-/* One lock for the whole process, held around the whole of each call. */
+/* One lock for the whole process, held around the whole of each call. IniFile imports "kernel32" and
+   "kernel32.dll", two copies of this library with a lock each, so a write replaces the file whole
+   (a new file renamed over it): a read never sees it half written. */
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
 /* A file's contents, split in place into NUL-terminated lines. */
@@ -128,13 +130,15 @@ static char *to_utf8(const uint16_t *s)
 long WritePrivateProfileString(const uint16_t *section, const uint16_t *key, const uint16_t *val, const uint16_t *file)
 {
     char *s = to_utf8(section), *k = to_utf8(key), *v = to_utf8(val), *path = to_utf8(file);
+    char *tmp = path ? malloc(strlen(path) + 5) : NULL;
     int ok = 0;
     Ini ini = { NULL, NULL, 0 };
     pthread_mutex_lock(&lock);
-    if (s && k && path && (v || !val) && ini_load(&ini, path))
+    if (s && k && tmp && (v || !val) && ini_load(&ini, path))
     {
         long sec, last, at = find(&ini, s, k, &sec, &last);
-        FILE *f = v || at >= 0 ? fopen(path, "w") : NULL;
+        sprintf(tmp, "%s.tmp", path);
+        FILE *f = v || at >= 0 ? fopen(tmp, "w") : NULL;
         ok = !v && at < 0; /* deleting a key that isn't there */
         if (f)
         {
@@ -149,6 +153,7 @@ long WritePrivateProfileString(const uint16_t *section, const uint16_t *key, con
                 fprintf(f, "[%s]\n%s=%s\n", s, k, v);
             ok = !ferror(f);
             ok = fclose(f) == 0 && ok;
+            ok = ok && rename(tmp, path) == 0;
         }
     }
     pthread_mutex_unlock(&lock);
@@ -158,6 +163,7 @@ long WritePrivateProfileString(const uint16_t *section, const uint16_t *key, con
     free(k);
     free(v);
     free(path);
+    free(tmp);
     return ok;
 }
 
