@@ -25,6 +25,8 @@ namespace Dorletia
                 {
                     var firstCharAfterParamStart =
                         paramStart + 2 + parameterName.Length + 1; //punta al primo carattere dopo il parametro
+                    if (firstCharAfterParamStart >= myCMD.Length) //parametro senza valore in fondo alla riga
+                        return "";
                     var counter = 0;
                     if (myCMD[firstCharAfterParamStart] == '"') //se il parametro inizia con doppi apici
                     {

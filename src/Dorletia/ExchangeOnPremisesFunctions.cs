@@ -17,7 +17,7 @@ namespace Dorletia
             //get all mailboxes databases
             var command = new Command("Get-MailboxDatabase");
             command.Parameters.Add("server", nomeserver);
-            var pip = remoteRunspace.CreatePipeline();
+            using var pip = remoteRunspace.CreatePipeline();
             pip.Commands.Add(command);
             var result = pip.Invoke();
             var errCount = pip.Error.Count;
@@ -41,12 +41,12 @@ namespace Dorletia
                 var err = new Collection<ErrorRecord>();
                 if (errCount == 1)
                 {
-                    err.Add(pip.Error.Read() as ErrorRecord);
+                    err.Add((ErrorRecord)((PSObject)pip.Error.Read()).BaseObject);
                     throw err.First().Exception;
                 }
                 else
                 {
-                    err = pip.Error.Read() as Collection<ErrorRecord>;
+                    err.Add((ErrorRecord)((PSObject)pip.Error.Read()).BaseObject);
                     throw err.First().Exception;
                 }
             }
@@ -57,7 +57,7 @@ namespace Dorletia
             //get exchange server attributes
             var command = new Command("Get-ExchangeServer");
             command.Parameters.Add("Identity", servername);
-            var pip = remoteRunspace.CreatePipeline();
+            using var pip = remoteRunspace.CreatePipeline();
             pip.Commands.Add(command);
             var result = pip.Invoke();
             var errCount = pip.Error.Count;
@@ -80,12 +80,12 @@ namespace Dorletia
                 var err = new Collection<ErrorRecord>();
                 if (errCount == 1)
                 {
-                    err.Add(pip.Error.Read() as ErrorRecord);
+                    err.Add((ErrorRecord)((PSObject)pip.Error.Read()).BaseObject);
                     throw err.First().Exception;
                 }
                 else
                 {
-                    err = pip.Error.Read() as Collection<ErrorRecord>;
+                    err.Add((ErrorRecord)((PSObject)pip.Error.Read()).BaseObject);
                     throw err.First().Exception;
                 }
             }

@@ -18,6 +18,7 @@ namespace Dorletia
     {
         internal static Runspace ConnectToPS(string user, string pass, string nomeserver, string nomedominio, string IsOutlook365, string regione)
         {
+            Runspace remoteRunspace = null;
             try
             {
                 string userName = user;
@@ -54,7 +55,7 @@ namespace Dorletia
 
                 connectionInfo.MaximumConnectionRedirectionCount = 5;
 
-                Runspace remoteRunspace = RunspaceFactory.CreateRunspace(connectionInfo);
+                remoteRunspace = RunspaceFactory.CreateRunspace(connectionInfo);
                 
                 remoteRunspace.Open();
                 return remoteRunspace;
@@ -62,7 +63,7 @@ namespace Dorletia
             }
             catch (Exception Exc)
             {
-                
+                if (remoteRunspace != null) remoteRunspace.Dispose();
                 varglobal.ini.IniWriteValue("CONNECTION", "Powershell", "False");
                 throw Exc;
             }
@@ -73,7 +74,7 @@ namespace Dorletia
             Command cmd = new Command("Enable-OrganizationCustomization");
             cmd.Parameters.Add("Confirm", false);
 
-            Pipeline pipeLine = remoteRunspace.CreatePipeline();
+            using Pipeline pipeLine = remoteRunspace.CreatePipeline();
             pipeLine.Commands.Add(cmd);
 
             Collection<PSObject> exoperStatus = pipeLine.Invoke();
@@ -82,7 +83,7 @@ namespace Dorletia
         {
             Command cmd = new Command("Get-OrganizationConfig");
 
-            Pipeline pipeLine = remoteRunspace.CreatePipeline();
+            using Pipeline pipeLine = remoteRunspace.CreatePipeline();
             pipeLine.Commands.Add(cmd);
 
             PSObject result = pipeLine.Invoke().FirstOrDefault();
@@ -98,7 +99,7 @@ namespace Dorletia
             Command cmd = new Command("Get-ManagementRoleAssignment");
             cmd.Parameters.Add("Role", role);
 
-            Pipeline pipeLine = remoteRunspace.CreatePipeline();
+            using Pipeline pipeLine = remoteRunspace.CreatePipeline();
             pipeLine.Commands.Add(cmd);
 
             Collection<PSObject> roles = pipeLine.Invoke();
@@ -126,7 +127,7 @@ namespace Dorletia
             cmd.Parameters.Add("User", username);
             cmd.Parameters.Add("Name", assignment_name.ToUpper());
 
-            Pipeline pipeLine = remoteRunspace.CreatePipeline();
+            using Pipeline pipeLine = remoteRunspace.CreatePipeline();
             pipeLine.Commands.Add(cmd);
 
             pipeLine.Invoke();
@@ -144,12 +145,12 @@ namespace Dorletia
                 if (errcount == 1)
                 {
                     varglobal.ini.IniWriteValue("PERMISSIONS", role.Replace(" ", ""), "False");
-                    c0.Add(pipeLine.Error.Read() as ErrorRecord);
+                    c0.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
                     throw c0.First().Exception;
                 } else
                 {
                     varglobal.ini.IniWriteValue("PERMISSIONS", role.Replace(" ", ""), "False");
-                    c0.Add(pipeLine.Error.Read() as ErrorRecord);
+                    c0.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
                     throw c0.First().Exception;
                 }
             }
@@ -159,7 +160,7 @@ namespace Dorletia
             Command cmd = new Command("Get-RoleGroupMember");
             cmd.Parameters.Add("identity", rolegroup);
 
-            Pipeline pipeLine = remoteRunspace.CreatePipeline();
+            using Pipeline pipeLine = remoteRunspace.CreatePipeline();
             pipeLine.Commands.Add(cmd);
 
             Collection<PSObject> roles = pipeLine.Invoke();
@@ -172,13 +173,13 @@ namespace Dorletia
                 string membersalias = (string)assignment.Properties["alias"].Value;
 
 
-                if (membersmail.ToUpper() == username.ToUpper())
+                if (membersmail?.ToUpper() == username.ToUpper())
                 {
                     varglobal.ini.IniWriteValue("PERMISSIONS", rolegroup.Replace(" ", ""), "True");
                     Utility.log("User " + username + " is already member of " + rolegroup);
                     return true;
                 }
-                else if (membersname.ToUpper() == username.ToUpper() || membersdisplayname.ToUpper()==username.ToUpper() || membersalias.ToUpper()==username.ToUpper())
+                else if (membersname?.ToUpper() == username.ToUpper() || membersdisplayname?.ToUpper()==username.ToUpper() || membersalias?.ToUpper()==username.ToUpper())
                 {
                     varglobal.ini.IniWriteValue("PERMISSIONS", rolegroup.Replace(" ", ""), "True");
                     Utility.log("User " + username + " is already member of " + rolegroup);
@@ -195,7 +196,7 @@ namespace Dorletia
             cmd.Parameters.Add("member", username);
             cmd.Parameters.Add("confirm", false);
 
-            Pipeline pipeLine = remoteRunspace.CreatePipeline();
+            using Pipeline pipeLine = remoteRunspace.CreatePipeline();
             pipeLine.Commands.Add(cmd);
 
             pipeLine.Invoke();
@@ -214,13 +215,13 @@ namespace Dorletia
                 if (errcount == 1)
                 {
                     varglobal.ini.IniWriteValue("PERMISSIONS", rolegroup.Replace(" ", ""), "False");
-                    c0.Add(pipeLine.Error.Read() as ErrorRecord);
+                    c0.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
                     throw c0.First().Exception;
                 }
                 else
                 {
                     varglobal.ini.IniWriteValue("PERMISSIONS", rolegroup.Replace(" ", ""), "False");
-                    c0.Add(pipeLine.Error.Read() as ErrorRecord);
+                    c0.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
                     throw c0.First().Exception;
                 }
             }
@@ -248,14 +249,14 @@ namespace Dorletia
                 authtype = "Kerberos";
             }
 
-            Runspace runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
+            using Runspace runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
 
             runspace.Open();
 
             Utility.log("Creazione e apertura Runspace");
 
 
-            PowerShell PowerShellInstance = PowerShell.Create();
+            using PowerShell PowerShellInstance = PowerShell.Create();
             PowerShellInstance.Runspace = runspace;
             Utility.log("Creazione Powershell");
 
@@ -294,7 +295,7 @@ namespace Dorletia
                             "Remove-PSSession $Sm -ErrorAction stop}" + Environment.NewLine +
                             "catch {\"ERRORE\"; [Dorletia.varglobal]::statusflag = $FALSE; $Err = ($Error | select -unique); $ErrN = $Err.Count;" + Environment.NewLine +
                             "$cat=new-object string[] $ErrN; $act=new-object string[] $ErrN; $Reas=new-object string[] $ErrN;$TargetN=new-object string[] $ErrN; $TargetT=new-object string[] $ErrN;$invkInfo=new-object string[] $ErrN; $ExceptMess=new-object string[] $ErrN;" + Environment.NewLine +
-                            "for ($i=0; $i -lt $ErrN ; $i++) {$cat[$i] = $Err.categoryinfo[$i].category.ToString();$act[$i]=$Err.categoryinfo[$i].Activity.ToString();$Reas[$i]=$Err.categoryinfo[$i].Reason.ToString();$TargetN[$i]=$Err.categoryinfo[$i].TargetName;$TargetT=$Err.categoryinfo[$i].TargetType;$invkInfo[$i]=$Err.invocationinfo[$i].positionmessage;$ExceptMess[$i]=$Err.exception[$i].message} ;" + Environment.NewLine +
+                            "for ($i=0; $i -lt $ErrN ; $i++) {$cat[$i] = $Err.categoryinfo[$i].category.ToString();$act[$i]=$Err.categoryinfo[$i].Activity.ToString();$Reas[$i]=$Err.categoryinfo[$i].Reason.ToString();$TargetN[$i]=$Err.categoryinfo[$i].TargetName;$TargetT[$i]=$Err.categoryinfo[$i].TargetType;$invkInfo[$i]=$Err.invocationinfo[$i].positionmessage;$ExceptMess[$i]=$Err.exception[$i].message} ;" + Environment.NewLine +
                             "[Dorletia.ErrorLogIniWrite]::WriteError($ErrN, $cat, $act, $Reas, $TargetN, $TargetT, $invkInfo, $ExceptMess)}";
 
             Utility.log("Caricamento Script");
@@ -311,6 +312,8 @@ namespace Dorletia
 
             varglobal.Sflag = true;
             varglobal.SessLogWrite = true;
+            string newvalststate = varglobal.statesess;
+            string newvalsessavail = varglobal.sessavail;
 
             while (!asyncResult.IsCompleted)
             {
@@ -339,9 +342,6 @@ namespace Dorletia
                         Utility.log("STATO SESSIONE: " + varglobal.statesess);
                         Utility.log("DISPONIBILITA' SESSIONE: " + varglobal.sessavail);
                     }
-                    string newvalststate = varglobal.statesess;
-                    string newvalsessavail = varglobal.sessavail;
-
                     if (varglobal.statesess == newvalststate && varglobal.sessavail == newvalsessavail)
                     {
                         varglobal.check = false;
@@ -350,6 +350,8 @@ namespace Dorletia
                     {
                         varglobal.check = true;
                     }
+                    newvalststate = varglobal.statesess;
+                    newvalsessavail = varglobal.sessavail;
                 }
             }
 
@@ -411,14 +413,14 @@ namespace Dorletia
                 authtype = "Kerberos";
             }
 
-            Runspace runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
+            using Runspace runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
 
             runspace.Open();
 
             Utility.log("Creazione e apertura Runspace");
 
 
-            PowerShell PowerShellInstance = PowerShell.Create();
+            using PowerShell PowerShellInstance = PowerShell.Create();
             PowerShellInstance.Runspace = runspace;
             Utility.log("Creazione Powershell");
 
@@ -457,7 +459,7 @@ namespace Dorletia
                             "Remove-PSSession $Sm -ErrorAction stop}" + Environment.NewLine +
                             "catch {\"ERRORE\"; [Dorletia.varglobal]::statusflag = $FALSE; $Err = ($Error | select -unique); $ErrN = $Err.Count;" + Environment.NewLine +
                             "$cat=new-object string[] $ErrN; $act=new-object string[] $ErrN; $Reas=new-object string[] $ErrN;$TargetN=new-object string[] $ErrN; $TargetT=new-object string[] $ErrN;$invkInfo=new-object string[] $ErrN; $ExceptMess=new-object string[] $ErrN;" + Environment.NewLine +
-                            "for ($i=0; $i -lt $ErrN ; $i++) {$cat[$i] = $Err.categoryinfo[$i].category.ToString();$act[$i]=$Err.categoryinfo[$i].Activity.ToString();$Reas[$i]=$Err.categoryinfo[$i].Reason.ToString();$TargetN[$i]=$Err.categoryinfo[$i].TargetName;$TargetT=$Err.categoryinfo[$i].TargetType;$invkInfo[$i]=$Err.invocationinfo[$i].positionmessage;$ExceptMess[$i]=$Err.exception[$i].message} ;" + Environment.NewLine +
+                            "for ($i=0; $i -lt $ErrN ; $i++) {$cat[$i] = $Err.categoryinfo[$i].category.ToString();$act[$i]=$Err.categoryinfo[$i].Activity.ToString();$Reas[$i]=$Err.categoryinfo[$i].Reason.ToString();$TargetN[$i]=$Err.categoryinfo[$i].TargetName;$TargetT[$i]=$Err.categoryinfo[$i].TargetType;$invkInfo[$i]=$Err.invocationinfo[$i].positionmessage;$ExceptMess[$i]=$Err.exception[$i].message} ;" + Environment.NewLine +
                             "[Dorletia.ErrorLogIniWrite]::WriteError($ErrN, $cat, $act, $Reas, $TargetN, $TargetT, $invkInfo, $ExceptMess)}";
 
             Utility.log("Caricamento Script");
@@ -474,6 +476,8 @@ namespace Dorletia
 
             varglobal.Sflag = true;
             varglobal.SessLogWrite = true;
+            string newvalststate = varglobal.statesess;
+            string newvalsessavail = varglobal.sessavail;
 
             while (!asyncResult.IsCompleted)
             {
@@ -502,9 +506,6 @@ namespace Dorletia
                         Utility.log("STATO SESSIONE: " + varglobal.statesess);
                         Utility.log("DISPONIBILITA' SESSIONE: " + varglobal.sessavail);
                     }
-                    string newvalststate = varglobal.statesess;
-                    string newvalsessavail = varglobal.sessavail;
-
                     if (varglobal.statesess == newvalststate && varglobal.sessavail == newvalsessavail)
                     {
                         varglobal.check = false;
@@ -513,6 +514,8 @@ namespace Dorletia
                     {
                         varglobal.check = true;
                     }
+                    newvalststate = varglobal.statesess;
+                    newvalsessavail = varglobal.sessavail;
                 }
             }
 

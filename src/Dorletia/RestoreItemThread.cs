@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using VCardReader;
 
 namespace Dorletia
@@ -51,7 +52,7 @@ namespace Dorletia
 
                             //Saving item
                             message.Save(new_subFolder_Id);
-                            varglobal.total_email_items++;
+                            Interlocked.Increment(ref varglobal.total_email_items);
                             break;
 
                         case ".vcf":
@@ -101,7 +102,7 @@ namespace Dorletia
                                 }
                                 else
                                 {
-                                    contactToSave.Save(WellKnownFolderName.Contacts);
+                                    contactToSave.Save(new_subFolder_Id);
                                 }
                             }
                             break;
@@ -127,12 +128,12 @@ namespace Dorletia
                             }
                             else
                             {
-                                appt.Save(WellKnownFolderName.Calendar);
+                                appt.Save(new_subFolder_Id);
                             }
                             break;
                     }
                 }
-                varglobal.processed_items++;
+                Interlocked.Increment(ref varglobal.processed_items);
                 varglobal.ini.IniWriteValue("PROGRESS", "processed_items", varglobal.processed_items.ToString());
                 varglobal.folder_progress = ((varglobal.processed_items * 100) / num_currPath_files);
                 varglobal.ini.IniWriteValue("PROGRESS", "progress", varglobal.folder_progress.ToString());

@@ -29,9 +29,11 @@ namespace System.Management.Automation
     public class PSObject
     {
         public Dictionary<string, PSPropertyInfo> Properties { get; } = new Dictionary<string, PSPropertyInfo>(StringComparer.OrdinalIgnoreCase);
+        public object BaseObject { get; }
 
         public PSObject(object obj)
         {
+            BaseObject = obj;
             foreach (var property in obj.GetType().GetProperties())
             {
                 Properties[property.Name] = new PSPropertyInfo { Value = property.GetValue(obj) };
@@ -63,7 +65,7 @@ namespace System.Management.Automation
     }
 
     // local scripts are not stood in for: they can't run here
-    public class PowerShell
+    public class PowerShell : IDisposable
     {
         public Runspace Runspace { get; set; }
         public PSDataStreams Streams { get; } = new PSDataStreams();
@@ -75,6 +77,7 @@ namespace System.Management.Automation
         public PowerShell AddScript(string script) => this;
         public IAsyncResult BeginInvoke() => throw new NotSupportedException("The System.Management.Automation stand-in does not run local PowerShell scripts.");
         public Collection<PSObject> EndInvoke(IAsyncResult asyncResult) => throw new NotSupportedException("The System.Management.Automation stand-in does not run local PowerShell scripts.");
+        public void Dispose() { }
     }
 }
 
@@ -157,10 +160,13 @@ namespace System.Management.Automation.Runspaces
         }
     }
 
-    public class Pipeline
+    // as in the real library, the Error reader gives each ErrorRecord wrapped in a PSObject
+    public class Pipeline : IDisposable
     {
         public List<Command> Commands { get; } = new List<Command>();
         public PipelineReader<object> Error { get; } = new PipelineReader<object>();
+
+        public void Dispose() { }
 
         public Collection<PSObject> Invoke()
         {
@@ -213,6 +219,11 @@ namespace System.Management.Automation.Runspaces
                             missing = Parameter("User");
                             break;
                         }
+                        if (organization.ManagementRoleAssignments.Any(a => Same(a.Identity, Parameter("Name"))))
+                        {
+                            Error.items.Enqueue(new PSObject(new ErrorRecord(new Exception("The role assignment '" + Parameter("Name") + "' already exists."))));
+                            break;
+                        }
                         organization.ManagementRoleAssignments.Add(new RoleAssignment { Identity = Parameter("Name"), Role = Parameter("Role"), EffectiveUserName = Parameter("User") });
                         changed = true;
                         break;
@@ -234,13 +245,13 @@ namespace System.Management.Automation.Runspaces
                         found.Add(server);
                         break;
                     default:
-                        Error.items.Enqueue(new ErrorRecord(new Exception("The term '" + command.name + "' is not recognized as the name of a cmdlet, function, script file, or operable program. Check the spelling of the name, or if a path was included, verify that the path is correct and try again.")));
+                        Error.items.Enqueue(new PSObject(new ErrorRecord(new Exception("The term '" + command.name + "' is not recognized as the name of a cmdlet, function, script file, or operable program. Check the spelling of the name, or if a path was included, verify that the path is correct and try again."))));
                         break;
                 }
                 if (missing != null)
                 {
                     string domainController = organization.ExchangeServers.Select(s => s.Fqdn).FirstOrDefault();
-                    Error.items.Enqueue(new ErrorRecord(new Exception("The operation couldn't be performed because object '" + missing + "' couldn't be found on '" + domainController + "'.")));
+                    Error.items.Enqueue(new PSObject(new ErrorRecord(new Exception("The operation couldn't be performed because object '" + missing + "' couldn't be found on '" + domainController + "'."))));
                 }
             }
             if (changed)

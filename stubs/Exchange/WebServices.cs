@@ -148,6 +148,7 @@ namespace Microsoft.Exchange.WebServices.Data
     public class FolderView
     {
         internal int PageSize;
+        public int Offset { get; set; }
         public PropertySet PropertySet { get; set; }
 
         public FolderView(int pageSize)
@@ -215,6 +216,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class FindFoldersResults : List<Folder>
     {
+        public bool MoreAvailable { get; set; }
     }
 
     public class FindItemsResults<TItem>
@@ -300,8 +302,9 @@ namespace Microsoft.Exchange.WebServices.Data
             {
                 string parent = FolderPath(org, parentFolderId);
                 bool isRoot = Path.GetFullPath(Path.Combine(parent, "..")) == Path.GetFullPath(Organization.MailboxesPath);
+                string[] dirs = Directory.GetDirectories(parent).OrderBy(d => d, StringComparer.Ordinal).ToArray();
                 FindFoldersResults result = new FindFoldersResults();
-                foreach (string dir in Directory.GetDirectories(parent).OrderBy(d => d, StringComparer.Ordinal).Take(view.PageSize))
+                foreach (string dir in dirs.Skip(view.Offset).Take(view.PageSize))
                 {
                     Folder folder = new Folder(this);
                     folder.Id = new FolderId(IdOf(dir));
@@ -314,6 +317,7 @@ namespace Microsoft.Exchange.WebServices.Data
                     }
                     result.Add(folder);
                 }
+                result.MoreAvailable = view.Offset + result.Count < dirs.Length;
                 return result;
             });
         }

@@ -15,7 +15,8 @@ namespace Dorletia.Tests
         private static DorletiaRun TestedStore()
         {
             DorletiaRun run = new DorletiaRun();
-            Directory.CreateDirectory(Path.Combine(run.Mailbox("alice@contoso.com"), "Archive"));
+            for (int i = 0; i <= 100; i++)    // more empty folders than one page of FindFolders
+                Directory.CreateDirectory(Path.Combine(run.Mailbox("alice@contoso.com"), "Archive", "Folder" + i.ToString("000")));
             Assert.Equal("O", run.Run("TEST").IniReadValue("STATUS", "Result"));
             return run;
         }

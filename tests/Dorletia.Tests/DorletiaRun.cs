@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Dorletia;
 
 namespace Dorletia.Tests
@@ -75,6 +76,14 @@ namespace Dorletia.Tests
         public JsonElement Settings()
         {
             return JsonDocument.Parse(File.ReadAllText(Path.Combine(Store, "organization.json"))).RootElement;
+        }
+
+        public void EditSettings(Action<JsonNode> edit)
+        {
+            string file = Path.Combine(Store, "organization.json");
+            JsonNode settings = JsonNode.Parse(File.ReadAllText(file));
+            edit(settings);
+            File.WriteAllText(file, settings.ToJsonString());
         }
     }
 }

@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+
 namespace Dorletia.Tests
 {
     public class ExchangeAccessTests
@@ -28,6 +30,29 @@ namespace Dorletia.Tests
             Assert.Contains("Role ApplicationImpersonation already set", log);
             Assert.DoesNotContain("customizations will be enabled", log);
             Assert.Single(run.Settings().GetProperty("ManagementRoleAssignments").EnumerateArray());
+        }
+
+        [Fact]
+        public void TestEndsOnTheShellsOwnErrorWhenARightCantBeGiven()
+        {
+            DorletiaRun run = new DorletiaRun();
+            run.EditSettings(s =>
+            {
+                s["Users"][1].AsObject().Remove("Alias");
+                s["Users"][1].AsObject().Remove("DisplayName");
+                s["RoleGroups"].AsObject().Remove("Discovery Management");
+            });
+            IniFile status = run.Run("TEST");
+            Assert.Equal("E", status.IniReadValue("STATUS", "Result"));
+            Assert.Equal("True", status.IniReadValue("PERMISSIONS", "OrganizationManagement"));
+            Assert.Contains("'Discovery Management' couldn't be found", status.IniReadValue("STATUS", "Error"));
+
+            run = new DorletiaRun();
+            run.EditSettings(s => s["ManagementRoleAssignments"].AsArray().Add(new JsonObject { ["Identity"] = "IBAI-ADMIN@CONTOSO.COM", ["Role"] = "Mailbox Search", ["EffectiveUserName"] = "admin@contoso.com" }));
+            status = run.Run("TEST");
+            Assert.Equal("E", status.IniReadValue("STATUS", "Result"));
+            Assert.Equal("False", status.IniReadValue("PERMISSIONS", "ApplicationImpersonation"));
+            Assert.Contains("'IBAI-ADMIN@CONTOSO.COM' already exists", status.IniReadValue("STATUS", "Error"));
         }
 
         [Fact]

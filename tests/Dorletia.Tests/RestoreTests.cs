@@ -32,7 +32,7 @@ namespace Dorletia.Tests
             DorletiaRun run = BackedUp(out string backup);
             string alice = run.Mailbox("alice@contoso.com");
             string bruno = run.Mailbox("bruno@contoso.com");
-            string[] brunoContacts = Directory.GetFiles(Path.Combine(bruno, "Contacts"));
+            string[] brunoOwn = Directory.GetFiles(bruno, "*", SearchOption.AllDirectories);
             IniFile status = run.Run("SINGLERESTORE", "-accounts", "bruno@contoso.com", "-folder", Path.Combine(backup, "alice@contoso.com"), "-restorefolder", "Restored");
             Assert.Equal("O", status.IniReadValue("STATUS", "Result"));
 
@@ -40,10 +40,10 @@ namespace Dorletia.Tests
             foreach (string folder in Directory.GetDirectories(alice, "*", SearchOption.AllDirectories))
                 Assert.True(Directory.Exists(Path.Combine(restored, Path.GetRelativePath(alice, folder))), folder);
             Assert.Equal(Contents(alice, "*.eml"), Contents(restored, "*.eml"));
-            File.Delete(Path.Combine(bruno, "Calendar", "d1.ics"));
-            Assert.Equal(Contents(Path.Combine(alice, "Calendar"), "*.ics"), Contents(Path.Combine(bruno, "Calendar"), "*.ics"));
-            string[][] restoredCards = Directory.GetFiles(Path.Combine(bruno, "Contacts")).Except(brunoContacts).Select(Card).ToArray();
+            Assert.Equal(Contents(Path.Combine(alice, "Calendar"), "*.ics"), Contents(Path.Combine(restored, "Calendar"), "*.ics"));
+            string[][] restoredCards = Directory.GetFiles(Path.Combine(restored, "Contacts")).Select(Card).ToArray();
             Assert.Equal(Directory.GetFiles(Path.Combine(alice, "Contacts")).Select(Card).OrderBy(c => c[0]), restoredCards.OrderBy(c => c[0]));
+            Assert.Equal(brunoOwn, Directory.GetFiles(bruno, "*", SearchOption.AllDirectories).Where(f => !f.StartsWith(restored)));
         }
 
         [Fact]
@@ -76,6 +76,16 @@ namespace Dorletia.Tests
             Assert.Equal("O", status.IniReadValue("STATUS", "Result"));
             for (int i = 0; i < mailboxes.Length; i++)
                 Assert.Equal(mails[i], Contents(Path.Combine(run.Mailbox(mailboxes[i]), "Restored"), "*.eml"));
+        }
+
+        [Fact]
+        public void RestoreStopsWhenTheMasterAborts()
+        {
+            DorletiaRun run = BackedUp(out string backup);
+            new IniFile(run.StatusFile).IniWriteValue("STATUS", "action", "AB");
+            IniFile status = run.Run("SINGLERESTORE", "-accounts", "bruno@contoso.com", "-folder", Path.Combine(backup, "alice@contoso.com"), "-restorefolder", "Restored");
+            Assert.Equal("A", status.IniReadValue("STATUS", "Result"));
+            Assert.Empty(Directory.GetFiles(Path.Combine(run.Mailbox("bruno@contoso.com"), "Restored"), "*", SearchOption.AllDirectories));
         }
 
         [Fact]

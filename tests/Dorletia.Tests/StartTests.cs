@@ -6,7 +6,7 @@ namespace Dorletia.Tests
         public void RightCallerRunsTheCommandAndWritesStatusAndLog()
         {
             DorletiaRun run = new DorletiaRun();
-            IniFile status = run.Run("TEST");
+            IniFile status = run.Run("TEST", "-region");    // the last parameter with no value
             Assert.Equal("TEST", status.IniReadValue("STATUS", "Command"));
             Assert.NotEqual("", status.IniReadValue("STATUS", "Start application"));
             Assert.NotEqual("", status.IniReadValue("STATUS", "Stop application"));

@@ -158,6 +158,7 @@ namespace Dorletia
                 Utility.log(e.Message);
                 Utility.log(e.StackTrace);
                 Utility.log(e.Source);
+                if (varglobal.ini == null) varglobal.ini = new IniFile(varglobal.default_status_filename);
                 varglobal.ini.IniWriteValue("STATUS", "Status", "F");
                 varglobal.ini.IniWriteValue("STATUS", "Result", "E");
                 varglobal.ini.IniWriteValue("STATUS", "ErrorID", varglobal.ErrorID);

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
+using System.Threading;
 
 namespace Dorletia
 {
@@ -115,9 +116,9 @@ namespace Dorletia
                 if (curr_item_type == typeof(EmailMessage) && !virtual_item_exists)  // check di non aver già scaricato la mail
                 {
                     varglobal.ini.IniWriteValue("STATUS", "LastWrite", System.DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    varglobal.total_email_items++;
+                    Interlocked.Increment(ref varglobal.total_email_items);
                     EmailMessage curr_email = (EmailMessage)item;
-                    varglobal.total_items++;
+                    Interlocked.Increment(ref varglobal.total_items);
                     String msg_unique_id_string = curr_email.Id.UniqueId;
                     String msg_unique_id = Utility.HashMD5(msg_unique_id_string); // nome del file
                     String file_path = curr_path + Path.DirectorySeparatorChar + msg_unique_id + ".eml"; // percorso del file
@@ -131,7 +132,7 @@ namespace Dorletia
                     if (curr_email.TryGetProperty<MimeContent>(ItemSchema.MimeContent, out mimeContent))
                     {
                         datasize = mimeContent.Content.Length;
-                        FileStream fd = new FileStream(file_path, FileMode.Create);
+                        using FileStream fd = new FileStream(file_path, FileMode.Create);
                         fd.Write(mimeContent.Content, 0, datasize);
                         fd.Close();
                     }
@@ -157,7 +158,7 @@ namespace Dorletia
                             varglobal.T3_current_mailbox_size += datasize;
                             break;
                     }
-                    varglobal.processed_items++;
+                    Interlocked.Increment(ref varglobal.processed_items);
                     varglobal.folder_progress = (varglobal.processed_items * 100) / f_totalcount;
                     varglobal.ini.IniWriteValue("PROGRESS", "processed_items", "" + varglobal.processed_items);
                     varglobal.ini.IniWriteValue("PROGRESS", "progress", "" + varglobal.folder_progress);
@@ -166,7 +167,7 @@ namespace Dorletia
                 {
                     varglobal.ini.IniWriteValue("STATUS", "LastWrite", System.DateTime.Now.ToString("yyyyMMddHHmmss"));
                     Appointment curr_appointment = (Appointment)item;
-                    varglobal.total_items++;
+                    Interlocked.Increment(ref varglobal.total_items);
                     String msg_unique_id = Utility.HashMD5(curr_appointment.Id.UniqueId);
                     String ical_path = curr_path + Path.DirectorySeparatorChar + msg_unique_id + ".ics";
 
@@ -183,7 +184,7 @@ namespace Dorletia
                     if (curr_appointment.TryGetProperty<MimeContent>(ItemSchema.MimeContent, out mimeContent))
                     {
                         datasize = mimeContent.Content.Length;
-                        FileStream fd = new FileStream(ical_path, FileMode.Create);
+                        using FileStream fd = new FileStream(ical_path, FileMode.Create);
                         fd.Write(mimeContent.Content, 0, datasize);
                         fd.Close();
                     }
@@ -211,7 +212,7 @@ namespace Dorletia
                             break;
                     }
 
-                    varglobal.processed_items++;
+                    Interlocked.Increment(ref varglobal.processed_items);
                     varglobal.folder_progress = (varglobal.processed_items * 100) / f_totalcount;
                     varglobal.ini.IniWriteValue("PROGRESS", "processed_items", "" + varglobal.processed_items);
                     varglobal.ini.IniWriteValue("PROGRESS", "progress", "" + varglobal.folder_progress);
@@ -220,7 +221,7 @@ namespace Dorletia
                 {
                     varglobal.ini.IniWriteValue("STATUS", "LastWrite", System.DateTime.Now.ToString("yyyyMMddHHmmss"));
                     Contact curr_contact = (Contact)item;
-                    varglobal.total_items++;
+                    Interlocked.Increment(ref varglobal.total_items);
                     String msg_unique_id = Utility.HashMD5(curr_contact.Id.UniqueId);
                     curr_f_ini.IniWriteValue("ITEMS", msg_unique_id, ((Contact)item).Id.UniqueId);// scrivo l'id unico del file in memoria (servirà per un eventuale ripristino)
 
@@ -236,7 +237,7 @@ namespace Dorletia
                     if (curr_contact.TryGetProperty<MimeContent>(ItemSchema.MimeContent, out mimeContent))
                     {
                         datasize = mimeContent.Content.Length;
-                        FileStream fd = new FileStream(vcard_path, FileMode.Create);
+                        using FileStream fd = new FileStream(vcard_path, FileMode.Create);
                         fd.Write(mimeContent.Content, 0, datasize);
                         fd.Close();
                     }
@@ -264,7 +265,7 @@ namespace Dorletia
                             break;
                     }
 
-                    varglobal.processed_items++;
+                    Interlocked.Increment(ref varglobal.processed_items);
                     varglobal.folder_progress = (varglobal.processed_items * 100) / f_totalcount;
                     varglobal.ini.IniWriteValue("PROGRESS", "processed_items", "" + varglobal.processed_items);
                     varglobal.ini.IniWriteValue("PROGRESS", "progress", "" + varglobal.folder_progress);
@@ -286,7 +287,7 @@ namespace Dorletia
                             varglobal.ini.IniWriteValue("PROGRESS" + nThread, "processed_items", "" + varglobal.processed_itemsT3);
                             break;
                     }
-                    varglobal.processed_items++;
+                    Interlocked.Increment(ref varglobal.processed_items);
                     varglobal.folder_progress = (varglobal.processed_items * 100) / f_totalcount;
                     varglobal.ini.IniWriteValue("PROGRESS", "processed_items", "" + varglobal.processed_items);
                     varglobal.ini.IniWriteValue("PROGRESS", "progress", "" + varglobal.folder_progress);

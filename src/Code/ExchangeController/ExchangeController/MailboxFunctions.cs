@@ -40,7 +40,7 @@ namespace Dorletia
                 if (varglobal.remoteRunspace == null)
                 {
                     varglobal.ini.IniWriteValue("CONNECTION", "Powershell", "False");
-
+                    throw new Exception("Connection to Powershell failed");
                 }
                 varglobal.ini.IniWriteValue("CONNECTION", "Powershell", "True");
 
@@ -181,7 +181,7 @@ namespace Dorletia
                     if (varglobal.remoteRunspace == null)
                     {
                         Utility.log("Connection to Powershell failed");
-
+                        throw new Exception("Connection to Powershell failed");
                     }
                     Utility.log("Connection to Powershell completed with success");
 
@@ -515,6 +515,7 @@ namespace Dorletia
                     varglobal.ini.IniWriteValue("TOTAL_ITEMS", currMailbox, varglobal.total_items.ToString("d"));
 
                 }
+                if (varglobal.Risultato == "A") return;
 
                 Utility.log("Backup completed successfully.");
                 varglobal.ini.IniWriteValue("STATUS", "Status", "F");
@@ -527,6 +528,8 @@ namespace Dorletia
             catch (Exception ex)
             {
                 varglobal.Error = ex.Message;
+                varglobal.status = "F";
+                varglobal.Risultato = "E";
 
                 Utility.log(ex.Message);
                 Utility.log(ex.StackTrace);
@@ -554,10 +557,17 @@ namespace Dorletia
             FolderView fView = new FolderView(100);
             fView.PropertySet = new PropertySet(BasePropertySet.FirstClassProperties);
             FindFoldersResults findFolderResults = service.FindFolders(folder_id, fView);
+            List<Folder> folders = findFolderResults.ToList();
+            while (findFolderResults.MoreAvailable)
+            {
+                fView.Offset += 100;
+                findFolderResults = service.FindFolders(folder_id, fView);
+                folders.AddRange(findFolderResults);
+            }
          
             varglobal.ini.IniWriteValue("PROGRESS", "current_mailbox", MboxName);
 
-            foreach (Folder f in findFolderResults)
+            foreach (Folder f in folders)
             {
              
 
@@ -1018,6 +1028,7 @@ namespace Dorletia
 
 
             FolderFilesIMPORT(varglobal.service, curr_root_restore_Id, sourceMailbox_path, mailboxToRestore, overwrite);
+            if (varglobal.Risultato == "A") return;
 
 
 
@@ -1175,6 +1186,7 @@ namespace Dorletia
 
 
                 FolderFilesIMPORT(varglobal.service, curr_root_restore_Id, sourceMailbox_path.TrimEnd(new char[] { Path.DirectorySeparatorChar }) + Path.DirectorySeparatorChar + mailbox, mailbox, overwrite);
+                if (varglobal.Risultato == "A") return;
 
                 Utility.log("Restore of the mailbox " + mailbox + "completed with success");
 
@@ -1282,7 +1294,7 @@ namespace Dorletia
                             Task<bool>[] tasksT2 =
                             {
                                            Task<bool>.Factory.StartNew(() => RestoreItemThread.LoadItem(1,service,  findSplitList[0],curr_f_ini, new_subFolder_Id, num_currPath_files,overwrite)),
-                                           Task<bool>.Factory.StartNew(() => RestoreItemThread.LoadItem(2,service,  findSplitList[1],curr_f_ini, new_subFolder_Id, num_currPath_files,overwrite))
+                                           Task<bool>.Factory.StartNew(() => RestoreItemThread.LoadItem(2,varglobal.service2,  findSplitList[1],curr_f_ini, new_subFolder_Id, num_currPath_files,overwrite))
                                        };
 
                             Task.WaitAll(tasksT2);
