@@ -560,7 +560,7 @@ namespace Dorletia
             List<Folder> folders = findFolderResults.ToList();
             while (findFolderResults.MoreAvailable)
             {
-                fView.Offset += 100;
+                fView.Offset = folders.Count;
                 findFolderResults = service.FindFolders(folder_id, fView);
                 folders.AddRange(findFolderResults);
             }
