@@ -27,13 +27,13 @@ namespace Dorletia
                         paramStart + 2 + parameterName.Length + 1; //punta al primo carattere dopo il parametro
                     if (firstCharAfterParamStart >= myCMD.Length) //parametro senza valore in fondo alla riga
                         return "";
-                    var counter = 0;
+                    var valueLength = 0;
                     if (myCMD[firstCharAfterParamStart] == '"') //se il parametro inizia con doppi apici
                     {
                         var paramEnd = myCMD.IndexOf('"', firstCharAfterParamStart + 1);
                         if (paramEnd <= 0)
                             paramEnd = myCMD.Length;
-                        counter = paramEnd - firstCharAfterParamStart - 1; //punta all'ultimo carattere prima dei doppi apici di chiusura
+                        valueLength = paramEnd - firstCharAfterParamStart - 1; //punta all'ultimo carattere prima dei doppi apici di chiusura
                         firstCharAfterParamStart++;
                     }
                     else //the parameter doesn't start with quotes
@@ -41,9 +41,9 @@ namespace Dorletia
                         var paramEnd = myCMD.IndexOf(' ', firstCharAfterParamStart);
                         if (paramEnd <= 0)
                             paramEnd = myCMD.Length;
-                        counter = paramEnd - firstCharAfterParamStart;
+                        valueLength = paramEnd - firstCharAfterParamStart;
                     }
-                    return Environment.CommandLine.Substring(firstCharAfterParamStart, counter);
+                    return Environment.CommandLine.Substring(firstCharAfterParamStart, valueLength);
                 }
                 else
                     return "";
@@ -132,9 +132,9 @@ namespace Dorletia
         internal static bool checkCMD(string command)
         {
             var ret = false;
-            for (var counter2 = 0; counter2 < varglobal.accepted_command.Length; counter2++)
+            for (var counter = 0; counter < varglobal.accepted_command.Length; counter++)
             {
-                if (varglobal.accepted_command[counter2].ToUpper() == command.ToUpper())
+                if (varglobal.accepted_command[counter].ToUpper() == command.ToUpper())
                 {
                     ret = true;
                     break;

@@ -11,15 +11,15 @@ namespace Dorletia
             varglobal.Risultato = "PWFAIL";
             varglobal.Sflag = false;
             varglobal.Error = Regex.Replace(ExecptionMess[0], @"\r\n?|\n", " ");
-            for (var counter2 = 0; counter2 < ErrNum; counter2++)
+            for (var counter = 0; counter < ErrNum; counter++)
             {
-                Utility.log("ERROR_" + counter2 + "_FOUND AT: " + Regex.Replace(InvocInfo[counter2], @"\r\n?|\n", " "));
-                Utility.log("CATEGORY: " + Category[counter2]);
-                Utility.log("ACTIVITY: " + Activity[counter2]);
-                Utility.log("REASON: " + Reason[counter2]);
-                Utility.log("TARGET_NAME: " + TargetName[counter2]);
-                Utility.log("TARGET_TYPE: " + TargetType[counter2]);
-                Utility.log("EXCEPTION_MESSAGE: " + Regex.Replace(ExecptionMess[counter2], @"\r\n?|\n", " "));
+                Utility.log("ERROR_" + counter + "_FOUND AT: " + Regex.Replace(InvocInfo[counter], @"\r\n?|\n", " "));
+                Utility.log("CATEGORY: " + Category[counter]);
+                Utility.log("ACTIVITY: " + Activity[counter]);
+                Utility.log("REASON: " + Reason[counter]);
+                Utility.log("TARGET_NAME: " + TargetName[counter]);
+                Utility.log("TARGET_TYPE: " + TargetType[counter]);
+                Utility.log("EXCEPTION_MESSAGE: " + Regex.Replace(ExecptionMess[counter], @"\r\n?|\n", " "));
             }
         }
     }

@@ -509,8 +509,8 @@ namespace Dorletia
 
                     FolderFilesBKP(varglobal.service, varglobal.service2, varglobal.service3, baseFolder, path, currMailbox, true);
 
-                    long valaux = varglobal.T1_current_mailbox_size + varglobal.T2_current_mailbox_size + varglobal.T3_current_mailbox_size;
-                    varglobal.ini.IniWriteValue("MAILBOX_SIZES", currMailbox, valaux.ToString("d"));
+                    long mailbox_size = varglobal.T1_current_mailbox_size + varglobal.T2_current_mailbox_size + varglobal.T3_current_mailbox_size;
+                    varglobal.ini.IniWriteValue("MAILBOX_SIZES", currMailbox, mailbox_size.ToString("d"));
 
                     varglobal.ini.IniWriteValue("TOTAL_ITEMS", currMailbox, varglobal.total_items.ToString("d"));
 
@@ -574,7 +574,7 @@ namespace Dorletia
                 Utility.log("Mailbox: " + MboxName + " - Searching inside folder: " + f.DisplayName);
 
                 varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.Now.ToString("yyyyMMddHHmmss"));
-                int num = f.ChildFolderCount;
+                int num_subfolders = f.ChildFolderCount;
                 int f_totalcount = f.TotalCount;
 
                 string curr_f_name = Utility.RemoveSpecialCharacters(f.DisplayName);
@@ -595,7 +595,7 @@ namespace Dorletia
 
                 }
 
-                if (f_totalcount == 0 && num == 0)
+                if (f_totalcount == 0 && num_subfolders == 0)
                 {
                     Utility.log("No Items and Folders found.");
                     if (create_empty_folders == true)
@@ -610,10 +610,10 @@ namespace Dorletia
                         curr_f_ini.IniWriteValue("FOLDER", "Name", curr_f_name);
                         curr_f_ini.IniWriteValue("FOLDER", "Id", f.Id.UniqueId);
                         curr_f_ini.IniWriteValue("FOLDER", "ItemCount", f_totalcount.ToString("d"));
-                        curr_f_ini.IniWriteValue("FOLDER", "ChildFolderCount", num.ToString("d"));
+                        curr_f_ini.IniWriteValue("FOLDER", "ChildFolderCount", num_subfolders.ToString("d"));
                     }
                 }
-                else if (f_totalcount == 0 && num != 0)
+                else if (f_totalcount == 0 && num_subfolders != 0)
                 {
                     //folder empty but with subfolders. call FolderFilesBKP inside subfolders
 
@@ -625,7 +625,7 @@ namespace Dorletia
                     curr_f_ini.IniWriteValue("FOLDER", "Name", curr_f_name);
                     curr_f_ini.IniWriteValue("FOLDER", "Id", f.Id.UniqueId);
                     curr_f_ini.IniWriteValue("FOLDER", "ItemCount", f_totalcount.ToString("d"));
-                    curr_f_ini.IniWriteValue("FOLDER", "ChildFolderCount", num.ToString("d"));
+                    curr_f_ini.IniWriteValue("FOLDER", "ChildFolderCount", num_subfolders.ToString("d"));
                     varglobal.ini.IniWriteValue("PROGRESS", "total_items", f_totalcount.ToString("d"));
 
                     FolderFilesBKP(service, service2, service3, f.Id, inner_path, MboxName, create_empty_folders);
@@ -644,17 +644,17 @@ namespace Dorletia
                     curr_f_ini.IniWriteValue("FOLDER", "Name", curr_f_name);
                     curr_f_ini.IniWriteValue("FOLDER", "Id", f.Id.UniqueId);
                     curr_f_ini.IniWriteValue("FOLDER", "ItemCount", f_totalcount.ToString("d"));
-                    curr_f_ini.IniWriteValue("FOLDER", "ChildFolderCount", num.ToString("d"));
+                    curr_f_ini.IniWriteValue("FOLDER", "ChildFolderCount", num_subfolders.ToString("d"));
 
 
 
                     bool blnMoreItems = true;
 
-                    int res = 100;
+                    int buffer = 100;
 
-                    if (!int.TryParse(varglobal.buffersize, out res)) res = 100;
+                    if (!int.TryParse(varglobal.buffersize, out buffer)) buffer = 100;
 
-                    ItemView iv = new ItemView(res * varglobal.numthreads);
+                    ItemView iv = new ItemView(buffer * varglobal.numthreads);
                     iv.Offset = 0;
 
                     iv.PropertySet = new PropertySet(BasePropertySet.IdOnly);
@@ -870,7 +870,7 @@ namespace Dorletia
                         }
                         blnMoreItems = result.MoreAvailable;
                         if (blnMoreItems)
-                            iv.Offset += res*varglobal.numthreads;
+                            iv.Offset += buffer*varglobal.numthreads;
 
                     }
 
@@ -1217,7 +1217,7 @@ namespace Dorletia
             foreach (string dir in Directory.GetDirectories(path, "*", SearchOption.TopDirectoryOnly))
             {
               
-                int num = Directory.GetDirectories(dir, "*", SearchOption.TopDirectoryOnly).Count();
+                int num_subfolders = Directory.GetDirectories(dir, "*", SearchOption.TopDirectoryOnly).Count();
 
                 Utility.log("Processing folder: " + dir);
 
@@ -1242,11 +1242,11 @@ namespace Dorletia
 
 
                 //Empty Folder. Chek if there are Subfolders
-                if (num_currPath_files == 0 && num == 0)
+                if (num_currPath_files == 0 && num_subfolders == 0)
                 {
                     Utility.log("No Exchange objects or Folders found inside: " + folder_name);
                 }
-                else if (num_currPath_files == 0 && num != 0)
+                else if (num_currPath_files == 0 && num_subfolders != 0)
                 {
                     Utility.log("No Exchange objects found inside: " + folder_name + " . Ixlebex will now search inside other eventual subfolders.");
 

@@ -141,17 +141,17 @@ namespace Dorletia
                 return true;
             } else
             {
-                Collection<ErrorRecord> c0 = new Collection<ErrorRecord>();
+                Collection<ErrorRecord> err = new Collection<ErrorRecord>();
                 if (errcount == 1)
                 {
                     varglobal.ini.IniWriteValue("PERMISSIONS", role.Replace(" ", ""), "False");
-                    c0.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
-                    throw c0.First().Exception;
+                    err.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
+                    throw err.First().Exception;
                 } else
                 {
                     varglobal.ini.IniWriteValue("PERMISSIONS", role.Replace(" ", ""), "False");
-                    c0.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
-                    throw c0.First().Exception;
+                    err.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
+                    throw err.First().Exception;
                 }
             }
         }
@@ -211,18 +211,18 @@ namespace Dorletia
             }
             else
             {
-                Collection<ErrorRecord> c0 = new Collection<ErrorRecord>();
+                Collection<ErrorRecord> err = new Collection<ErrorRecord>();
                 if (errcount == 1)
                 {
                     varglobal.ini.IniWriteValue("PERMISSIONS", rolegroup.Replace(" ", ""), "False");
-                    c0.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
-                    throw c0.First().Exception;
+                    err.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
+                    throw err.First().Exception;
                 }
                 else
                 {
                     varglobal.ini.IniWriteValue("PERMISSIONS", rolegroup.Replace(" ", ""), "False");
-                    c0.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
-                    throw c0.First().Exception;
+                    err.Add((ErrorRecord)((PSObject)pipeLine.Error.Read()).BaseObject);
+                    throw err.First().Exception;
                 }
             }
         }
@@ -312,8 +312,8 @@ namespace Dorletia
 
             varglobal.Sflag = true;
             varglobal.SessLogWrite = true;
-            string newvalststate = varglobal.statesess;
-            string newvalsessavail = varglobal.sessavail;
+            string prevstatesess = varglobal.statesess;
+            string prevsessavail = varglobal.sessavail;
 
             while (!asyncResult.IsCompleted)
             {
@@ -342,7 +342,7 @@ namespace Dorletia
                         Utility.log("STATO SESSIONE: " + varglobal.statesess);
                         Utility.log("DISPONIBILITA' SESSIONE: " + varglobal.sessavail);
                     }
-                    if (varglobal.statesess == newvalststate && varglobal.sessavail == newvalsessavail)
+                    if (varglobal.statesess == prevstatesess && varglobal.sessavail == prevsessavail)
                     {
                         varglobal.check = false;
                     }
@@ -350,8 +350,8 @@ namespace Dorletia
                     {
                         varglobal.check = true;
                     }
-                    newvalststate = varglobal.statesess;
-                    newvalsessavail = varglobal.sessavail;
+                    prevstatesess = varglobal.statesess;
+                    prevsessavail = varglobal.sessavail;
                 }
             }
 
@@ -476,8 +476,8 @@ namespace Dorletia
 
             varglobal.Sflag = true;
             varglobal.SessLogWrite = true;
-            string newvalststate = varglobal.statesess;
-            string newvalsessavail = varglobal.sessavail;
+            string prevstatesess = varglobal.statesess;
+            string prevsessavail = varglobal.sessavail;
 
             while (!asyncResult.IsCompleted)
             {
@@ -506,7 +506,7 @@ namespace Dorletia
                         Utility.log("STATO SESSIONE: " + varglobal.statesess);
                         Utility.log("DISPONIBILITA' SESSIONE: " + varglobal.sessavail);
                     }
-                    if (varglobal.statesess == newvalststate && varglobal.sessavail == newvalsessavail)
+                    if (varglobal.statesess == prevstatesess && varglobal.sessavail == prevsessavail)
                     {
                         varglobal.check = false;
                     }
@@ -514,8 +514,8 @@ namespace Dorletia
                     {
                         varglobal.check = true;
                     }
-                    newvalststate = varglobal.statesess;
-                    newvalsessavail = varglobal.sessavail;
+                    prevstatesess = varglobal.statesess;
+                    prevsessavail = varglobal.sessavail;
                 }
             }
 

@@ -18,7 +18,7 @@ namespace Dorletia
             foreach (var fName in currPath_files)
             {
                 varglobal.ini.IniWriteValue("PROGRESS", "current_item", Path.GetFileName(fName));
-                var split = Path.GetExtension(fName);
+                var extension = Path.GetExtension(fName);
                 using (FileStream f = File.OpenRead(fName))
                 {
                     varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.Now.ToString("yyyyMMddHHmmss"));
@@ -36,7 +36,7 @@ namespace Dorletia
 
                     var itmId = Path.GetFileNameWithoutExtension(fName);
                     var value = curr_f_ini.IniReadValue("ITEMS", itmId);
-                    switch (split)
+                    switch (extension)
                     {
                         case ".eml":
                             var bytes = new byte[f.Length];
@@ -56,11 +56,11 @@ namespace Dorletia
                             break;
 
                         case ".vcf":
-                            using (TextReader srr = File.OpenText(fName))
+                            using (TextReader textReader = File.OpenText(fName))
                             {
                                 var reader = new VCardReader.VCardReader();
                                 var card = new VCard();
-                                reader.ReadInto(card, srr);
+                                reader.ReadInto(card, textReader);
                                 var contactToSave = overwrite ? Contact.Bind(service, new ItemId(value)) : new Contact(service);
                                 contactToSave.Body = card.Notes.FirstOrDefault() != null ? card.Notes.FirstOrDefault().Text : null;
                                 string nickname = null;
