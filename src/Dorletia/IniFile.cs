@@ -49,7 +49,7 @@ namespace Dorletia
         public string IniReadValue(string Section, string Key, string DefaultValue = "")
         {
             var temp = new StringBuilder(1000000);
-            GetPrivateProfileString(Section, Key, "", temp, 1000000, path);
+            GetPrivateProfileString(Section, Key, "", temp, temp.Capacity, path);
             //if the value doesn't exist
             if (temp.ToString() == "" && DefaultValue != "")
                 return DefaultValue;

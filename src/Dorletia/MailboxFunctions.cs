@@ -962,13 +962,12 @@ namespace Dorletia
             //Create the starting folder inside the mailbox
            
                  Folder curr_root_restore = new Folder(varglobal.service);
-            string rootRestoreName = restoreFolderName;
-                curr_root_restore.DisplayName = rootRestoreName;
+                curr_root_restore.DisplayName = restoreFolderName;
                 curr_root_restore.Save(WellKnownFolderName.MsgFolderRoot);
                 var curr_root_restore_Id = curr_root_restore.Id;
 
             
-            Utility.log("Ixlebex will perform restore inside folder: " + rootRestoreName);
+            Utility.log("Ixlebex will perform restore inside folder: " + restoreFolderName);
 
             varglobal.total_email_items = 0;
             varglobal.ini.IniWriteValue("PROCESSED_EMAIL_ITEMS", mailboxToRestore, varglobal.total_email_items.ToString("d"));
@@ -1121,12 +1120,11 @@ namespace Dorletia
                 // Root_Restore is a new folder
 
                 Folder curr_root_restore = new Folder(varglobal.service);
-                string rootRestoreName = restoreFolderName;
-                curr_root_restore.DisplayName = rootRestoreName;
+                curr_root_restore.DisplayName = restoreFolderName;
                 curr_root_restore.Save(WellKnownFolderName.MsgFolderRoot);
                 var curr_root_restore_Id = curr_root_restore.Id;
 
-                Utility.log("Ixlebex will perform restore inside folder: " + rootRestoreName);
+                Utility.log("Ixlebex will perform restore inside folder: " + restoreFolderName);
 
                 varglobal.total_email_items = 0;
                 varglobal.ini.IniWriteValue("PROCESSED_EMAIL_ITEMS", mailbox, varglobal.total_email_items.ToString("d"));

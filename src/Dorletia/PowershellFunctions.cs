@@ -21,8 +21,6 @@ namespace Dorletia
             Runspace remoteRunspace = null;
             try
             {
-                string userName = user;
-                string password = pass;
                 string rootUrl;
                 
                 if (IsOutlook365.ToUpper() == "YES")
@@ -34,10 +32,10 @@ namespace Dorletia
                 }
                 SecureString securePassword = new SecureString();
 
-                foreach (char c in password)
+                foreach (char c in pass)
                     securePassword.AppendChar(c);
 
-                PSCredential credential = new PSCredential(userName, securePassword);
+                PSCredential credential = new PSCredential(user, securePassword);
 
                 string shellUri = "http://schemas.microsoft.com/powershell/Microsoft.Exchange";
 
@@ -77,7 +75,7 @@ namespace Dorletia
             using Pipeline pipeLine = remoteRunspace.CreatePipeline();
             pipeLine.Commands.Add(cmd);
 
-            Collection<PSObject> exoperStatus = pipeLine.Invoke();
+            pipeLine.Invoke();
         }
         internal static bool GetOrganizationConfig(Runspace remoteRunspace)
         {

@@ -54,10 +54,9 @@ namespace Dorletia
                     Utility.log("Using TraceListener as debug - LogFileBasePath: " + varglobal.tracingLogPath);
                 }
 
-                DateTime dt = DateTime.Now;
                 varglobal.ini.IniWriteValue("PROGRAM", "Version", varglobal.program_version);
                 varglobal.ini.IniWriteValue("STATUS", "Application Version", varglobal.program_version);
-                varglobal.ini.IniWriteValue("STATUS", "Start application", dt.ToString("dd-MM-yyyy HH:mm:sss.ffff"));
+                varglobal.ini.IniWriteValue("STATUS", "Start application", DateTime.Now.ToString("dd-MM-yyyy HH:mm:sss.ffff"));
                 varglobal.ini.IniWriteValue("STATUS", "Command", CommandLine.Parameters.Command);
                 varglobal.ini.IniWriteValue("STATUS", "LastWrite", System.DateTime.Now.ToString("yyyyMMddHHmmss"));
                 switch (CommandLine.Parameters.Command.ToUpper())

@@ -119,7 +119,6 @@ namespace Dorletia
                             {
 
                                 var idToRestore = new ItemId(value);
-                                var propertySet = new PropertySet(BasePropertySet.FirstClassProperties, ItemSchema.ParentFolderId);
 
 
                                 var restoredItem = Appointment.Bind(service, idToRestore);

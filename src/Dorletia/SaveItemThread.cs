@@ -171,7 +171,7 @@ namespace Dorletia
                     String msg_unique_id = Utility.HashMD5(curr_appointment.Id.UniqueId);
                     String ical_path = curr_path + Path.DirectorySeparatorChar + msg_unique_id + ".ics";
 
-                    curr_f_ini.IniWriteValue("ITEMS", msg_unique_id, ((Appointment)item).Id.UniqueId);// scrivo l'id unico del file in memoria (servirà per un eventuale ripristino)
+                    curr_f_ini.IniWriteValue("ITEMS", msg_unique_id, curr_appointment.Id.UniqueId);// scrivo l'id unico del file in memoria (servirà per un eventuale ripristino)
 
                     varglobal.ini.IniWriteValue("STATUS", "LastWrite", System.DateTime.Now.ToString("yyyyMMddHHmmss"));
                     String msg_Subject = "";
@@ -223,7 +223,7 @@ namespace Dorletia
                     Contact curr_contact = (Contact)item;
                     Interlocked.Increment(ref varglobal.total_items);
                     String msg_unique_id = Utility.HashMD5(curr_contact.Id.UniqueId);
-                    curr_f_ini.IniWriteValue("ITEMS", msg_unique_id, ((Contact)item).Id.UniqueId);// scrivo l'id unico del file in memoria (servirà per un eventuale ripristino)
+                    curr_f_ini.IniWriteValue("ITEMS", msg_unique_id, curr_contact.Id.UniqueId);// scrivo l'id unico del file in memoria (servirà per un eventuale ripristino)
 
                     String vcard_path = curr_path + Path.DirectorySeparatorChar + msg_unique_id + ".vcf";
 
