@@ -161,14 +161,14 @@ namespace Dorletia
             using Pipeline pipeLine = remoteRunspace.CreatePipeline();
             pipeLine.Commands.Add(cmd);
 
-            Collection<PSObject> roles = pipeLine.Invoke();
+            Collection<PSObject> members = pipeLine.Invoke();
 
-            foreach (var assignment in roles)
+            foreach (var member in members)
             {
-                string membersmail = (string)assignment.Properties["PrimarySMTPaddress"].Value;
-                string membersname = (string)assignment.Properties["name"].Value;
-                string membersdisplayname = (string)assignment.Properties["displayname"].Value;
-                string membersalias = (string)assignment.Properties["alias"].Value;
+                string membersmail = (string)member.Properties["PrimarySMTPaddress"].Value;
+                string membersname = (string)member.Properties["name"].Value;
+                string membersdisplayname = (string)member.Properties["displayname"].Value;
+                string membersalias = (string)member.Properties["alias"].Value;
 
 
                 if (membersmail?.ToUpper() == username.ToUpper())
